@@ -45,13 +45,35 @@ namespace V4PrinterExtensionCs
 
 		public static void Register(Guid printerDriverId)
 		{
-			var pManager = (PrinterExtensionManager)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("331B60DA-9E90-4DD0-9C84-EAC4E659B61F")));
+			var pManager = new PrinterExtensionManager();
 			var assemblyLocation = Assembly.GetExecutingAssembly().Location;
+			foreach (var reasonId in new[] { PrintPreferences_Reason, PrinterNotifications_Reason })
+			{
+				pManager.Register(printerDriverId, reasonId, PrinterExtensionId, assemblyLocation);
+			}
 		}
 
 		public static void Unregister(Guid printerDriverId)
 		{
-			var pManager = (PrinterExtensionManager)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("331B60DA-9E90-4DD0-9C84-EAC4E659B61F")));
+			var pManager = new PrinterExtensionManager();
+			foreach (var reasonId in new[] { PrintPreferences_Reason, PrinterNotifications_Reason })
+			{
+				pManager.Unregister(printerDriverId, reasonId, PrinterExtensionId);
+			}
+		}
+
+		/// <summary>
+		/// Listens for the driver events of the given drivers, or of DefaultDriverIds when none are given.
+		/// </summary>
+		public void EnableEvents(Guid[] ids)
+		{
+			foreach (var id in ids.Length > 0 ? ids : DefaultDriverIds)
+			{
+				var manager = new PrinterExtensionManager();
+				manager.OnDriverEvent += manager_OnDriverEvent;
+				manager.EnableEvents(id);
+				managers.Add(manager);
+			}
 		}
 
 		/// <summary>

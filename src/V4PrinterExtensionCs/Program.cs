@@ -124,8 +124,8 @@ namespace V4PrinterExtensionCs
 			{
 				Guid id;
 				// Length + 1 skips "/driverid" and one separator, so "/DriverId={guid}" yields
-				// "{guid}". A bare "/driverid" makes Substring throw ArgumentOutOfRangeException.
-				if (!Guid.TryParse(arg.Substring(prefix.Length + 1), out id))
+				// "{guid}".
+				if (!Guid.TryParse(arg.Substring(Math.Min(prefix.Length + 1, arg.Length)), out id))
 				{
 					throw new Exception(string.Format("DriverId command line parameter should be passed in the form /DriverId={{guid}} (currently '{0}')", arg));
 				}
