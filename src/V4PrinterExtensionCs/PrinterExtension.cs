@@ -17,6 +17,10 @@ namespace V4PrinterExtensionCs
 		private static readonly Guid PrintPreferences_Reason = new Guid("EC8F261F-267C-469F-B5D6-3933023C29CC");
 		private static readonly Guid PrinterNotifications_Reason = new Guid("23BB1328-63DE-4293-915B-A6A23D929ACB");
 		private static readonly Guid UserLaunch_Reason = new Guid("8476A964-3DBE-4CE1-9E07-EA85EA44B5F1");
+		/// <summary>
+		/// The reasons whose events this class handles, and so registers for
+		/// </summary>
+		private static readonly Guid[] HandledReasons = { PrintPreferences_Reason, PrinterNotifications_Reason };
 
 		private static readonly Guid PrinterExtensionId = new Guid("F42FE71B-CDF9-43C3-B1D1-CFEAAC01F59F");
 		public static readonly Guid DefaultDriverId = new Guid("9F1547E5-4B0F-411b-B572-36A190D33AD8");
@@ -47,7 +51,7 @@ namespace V4PrinterExtensionCs
 		{
 			var pManager = new PrinterExtensionManager();
 			var assemblyLocation = Assembly.GetExecutingAssembly().Location;
-			foreach (var reasonId in new[] { PrintPreferences_Reason, PrinterNotifications_Reason })
+			foreach (var reasonId in HandledReasons)
 			{
 				pManager.Register(printerDriverId, reasonId, PrinterExtensionId, assemblyLocation);
 			}
@@ -56,7 +60,7 @@ namespace V4PrinterExtensionCs
 		public static void Unregister(Guid printerDriverId)
 		{
 			var pManager = new PrinterExtensionManager();
-			foreach (var reasonId in new[] { PrintPreferences_Reason, PrinterNotifications_Reason })
+			foreach (var reasonId in HandledReasons)
 			{
 				pManager.Unregister(printerDriverId, reasonId, PrinterExtensionId);
 			}
