@@ -106,8 +106,9 @@ namespace V4PrinterExtensionCs.Tests
 		[InlineData("/updchecknow", "UPDCheckNowAndApply")]
 		public void PrinterFlagsHandOnTheQueueBagOnlyWhenTheQueueIsReached(string flag, string function)
 		{
-			Assert.Contains(function + ": printer=Q1 ", Run(flag, "Q1"));
-			Assert.Contains("queue=no", Run(flag, "Q1"));
+			var output = Run(flag, "Q1");
+			Assert.Contains(function + ": printer=Q1 ", output);
+			Assert.Contains("queue=no", output);
 			Directory.CreateDirectory(Path.Combine(standIn, "queues", "Q1"));
 			Assert.Contains("queue=yes", Run(flag, "Q1"));
 		}
