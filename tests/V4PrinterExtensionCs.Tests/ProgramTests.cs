@@ -145,7 +145,7 @@ namespace V4PrinterExtensionCs.Tests
 			Assert.Contains("Timed out while waiting for event from PrinterExtensionManager", Run("/DriverId={" + Guid.NewGuid() + "}"));
 			Assert.False(File.Exists(Path.Combine(request, "result")));
 			Run();
-			Assert.Equal("Cancel 111 aaa", File.ReadAllText(Path.Combine(request, "result")));
+			Assert.Equal("Cancel -2147024894 ShowPrintingPreferences did not return S_OK", File.ReadAllText(Path.Combine(request, "result")));
 		}
 
 		[Fact]
