@@ -18,7 +18,7 @@ namespace FUIConfigurationUI
 
 
 		[DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)]
-		static extern IntPtr LoadLibrary(string librayName);
+		static extern IntPtr LoadLibrary(string libraryName);
 
 		/// <summary>
 		/// Function ShowPrintingPreferences from the V4PrinterDesktopUINative.dll

@@ -167,7 +167,7 @@ namespace V4PrinterExtensionCs
 					}
 					else
 					{
-						@EventArgs.Request.Cancel((int)result, "ShowPrintingPreferences did not return S_OK");
+						EventArgs.Request.Cancel((int)result, "ShowPrintingPreferences did not return S_OK");
 					}
 				}
 
